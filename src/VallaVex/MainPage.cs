@@ -109,7 +109,7 @@ public partial class MainPage : ContentPage
     }
 
     // ── Update check ─────────────────────────────────────────────────────────
-    static readonly string APP_VERSION = global::App.Interop.AppInfo.Version;
+    static readonly string APP_VERSION = global::App.Interop.AppInfo.VersionString;
 
     async Task CheckForUpdateAsync()
     {

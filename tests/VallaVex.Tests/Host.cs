@@ -1,0 +1,25 @@
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VallaVex.Tests;
+
+/// <summary>Runs the app in the host stand-in with typed commands, as a user would.</summary>
+static class Host
+{
+    /// <summary>All that the host showed; a first page opens on an empty SecureStorage.</summary>
+    public static string Run(string commands, Func<Page>? firstPage = null)
+    {
+        var output = new StringWriter();
+        WindowsHost.Program.Run(new StringReader(commands), output, firstPage == null ? null : () =>
+        {
+            SecureStorage.Default.RemoveAll();
+            return firstPage();
+        });
+        return output.ToString();
+    }
+
+    /// <summary>The last page the host showed.</summary>
+    public static string LastScreen(string output) => output[output.LastIndexOf("=== ")..];
+}
