@@ -7,7 +7,7 @@ namespace VallaVex;
 
 public partial class ForgotPage : ContentPage
 {
-    private const string API_BASE = "https://portal.example";
+    private static readonly string API_BASE = Environment.GetEnvironmentVariable("VALLAVEX_API_URL") ?? "https://portal.example";
 
     public ForgotPage()
     {

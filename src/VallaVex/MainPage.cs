@@ -9,7 +9,7 @@ namespace VallaVex;
 
 public partial class MainPage : ContentPage
 {
-    private const string API_BASE = "https://portal.selnolia.example";
+    private static readonly string API_BASE = Environment.GetEnvironmentVariable("VALLAVEX_PORTAL_URL") ?? "https://portal.selnolia.example";
 
     /// <summary>
     /// Calls are removed from non-DEBUG builds, so release builds write no crash.log.
@@ -88,8 +88,8 @@ public partial class MainPage : ContentPage
     {
         base.OnAppearing();
         CapsLockFrame.IsVisible = IsCapsLockOn();
-        // Runs off the UI thread. CheckForUpdateAsync marshals its UI updates back through
-        // MainThread.
+        // Runs off the UI thread. CheckForUpdateAsync marshals its UI updates back through the
+        // page's Dispatcher.
         _ = Task.Run(CheckForUpdateAsync);
 
         // Try to load saved credentials
@@ -116,7 +116,7 @@ public partial class MainPage : ContentPage
         var (isUpdated, versionStr, urlStr) = await global::App.Interop.VersionChecker.CheckForUpdateAsync(APP_VERSION);
         if (!isUpdated) return;
         // Banner controls may only be touched on the UI thread.
-        MainThread.BeginInvokeOnMainThread(() =>
+        Dispatcher.Dispatch(() =>
         {
             UpdateBannerText.Text = $"Update available: v{versionStr}";
             UpdateBannerUrl       = urlStr;
@@ -252,9 +252,7 @@ public partial class MainPage : ContentPage
             // ── Login API call ────────────────────
             var bodyJson  = JsonSerializer.Serialize(new { username = _username, password = _password });
             var signature = await MakeSignatureAsync(bodyJson);
-            // This timestamp is read separately from the one inside the signature, so the two can
-            // differ by a second if the clock ticks between the calls.
-            var ts        = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
+            var ts        = signature[..signature.IndexOf(':')];
 
             var headers = new Dictionary<string, string>
             {

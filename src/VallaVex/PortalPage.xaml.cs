@@ -4,7 +4,7 @@ namespace VallaVex;
 
 public partial class PortalPage : ContentPage
 {
-    private const string API_BASE = "https://portal.selnolia.example";
+    private static readonly string API_BASE = Environment.GetEnvironmentVariable("VALLAVEX_PORTAL_URL") ?? "https://portal.selnolia.example";
 
     public PortalPage(string username, string password)
     {

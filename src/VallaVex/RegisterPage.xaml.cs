@@ -5,7 +5,7 @@ namespace VallaVex;
 
 public partial class RegisterPage : ContentPage
 {
-    private const string API_BASE = "https://portal.selnolia.example";
+    private static readonly string API_BASE = Environment.GetEnvironmentVariable("VALLAVEX_PORTAL_URL") ?? "https://portal.selnolia.example";
 
     public RegisterPage()
     {

@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 
@@ -5,9 +7,22 @@ using Microsoft.Maui.Storage;
 
 namespace VallaVex.Tests;
 
-/// <summary>Runs the app in the host stand-in with typed commands, as a user would.</summary>
+/// <summary>
+/// Runs the app in the host stand-in with typed commands, as a user would, against the portal
+/// stand-in that both portal address settings point at.
+/// </summary>
 static class Host
 {
+    public static readonly WebApplication Portal;
+
+    static Host()
+    {
+        Portal = global::Portal.PortalServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+        Portal.Start();
+        Environment.SetEnvironmentVariable("VALLAVEX_PORTAL_URL", Portal.Urls.First());
+        Environment.SetEnvironmentVariable("VALLAVEX_API_URL", Portal.Urls.First());
+    }
+
     /// <summary>All that the host showed; a first page opens on an empty SecureStorage.</summary>
     public static string Run(string commands, Func<Page>? firstPage = null)
     {

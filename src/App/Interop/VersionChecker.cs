@@ -4,7 +4,7 @@ namespace App.Interop;
 
 internal static class VersionChecker
 {
-    private const string BaseUrl = "https://portal.example";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("VALLAVEX_API_URL") ?? "https://portal.example";
 
     /// <summary>
     /// Any failure, including a non-success status or malformed JSON, yields (false, current, ""),
