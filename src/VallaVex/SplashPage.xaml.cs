@@ -1,6 +1,6 @@
 namespace VallaVex;
 
-public partial class SplashPage : global::Microsoft.Maui.Controls.ContentPage
+public partial class SplashPage : ContentPage
 {
 	private readonly string _username;
 	private readonly string _password;
@@ -23,7 +23,7 @@ public partial class SplashPage : global::Microsoft.Maui.Controls.ContentPage
 		await RunSplash();
 	}
 
-	private async System.Threading.Tasks.Task RunSplash()
+	private async Task RunSplash()
 	{
 		WelcomeLabel.Text = $"Welcome, {_fullName}!";
 		SubLabel.Text = "Loading your vehicle database...";
@@ -38,14 +38,14 @@ public partial class SplashPage : global::Microsoft.Maui.Controls.ContentPage
 			LoadingBar.WidthRequest = w * pct;
 			if (i == 30) SubLabel.Text = "Connecting to portal.example...";
 			if (i == 50) SubLabel.Text = "Almost ready...";
-			await System.Threading.Tasks.Task.Delay(stepMs);
+			await Task.Delay(stepMs);
 		}
 
 		// Pushing the portal first and then removing the page just below it takes this splash out
 		// of the stack, so Back from the portal skips it.
 		await Navigation.PushAsync(new PortalPage(_username, _password));
 
-		var stack = System.Linq.Enumerable.ToList(Navigation.NavigationStack);
+		var stack = Navigation.NavigationStack.ToList();
 		if (stack.Count >= 2)
 			Navigation.RemovePage(stack[stack.Count - 2]);
 	}
