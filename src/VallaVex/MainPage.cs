@@ -113,8 +113,8 @@ public partial class MainPage : ContentPage
 
     async Task CheckForUpdateAsync()
     {
-        var (isUpdated, versionStr, urlStr) = await global::App.Interop.VersionChecker.CheckForUpdateAsync(APP_VERSION);
-        if (!isUpdated) return;
+        var (hasUpdate, versionStr, urlStr) = await global::App.Interop.VersionChecker.CheckForUpdateAsync(APP_VERSION);
+        if (!hasUpdate) return;
         // Banner controls may only be touched on the UI thread.
         Dispatcher.Dispatch(() =>
         {
