@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using App.Interop;
-using VallaVex;
 
 namespace VallaVex;
 
